@@ -47,6 +47,16 @@ namespace Plugin_ASLMonitor
         #region Properties
 
         public ObservableCollection<ExpandedWaveData> VentMonValues { get; set; }
+        /// <summary>
+        /// The stored last breath while replay is on, the continuous ring buffer otherwise.
+        /// </summary>
+        public ObservableCollection<EOMWaveData> EquationValues
+        {
+            get
+            {
+                return lastBreathState ? LastBreathEquationValues : ContinousEquationValues;
+            }
+        }
         public BBBData BreathByBreathValues { get; set; }
         public CursorData VentMonCursor { get; set; }
         public CursorData EOMCursor { get; set; }
@@ -587,8 +597,8 @@ namespace Plugin_ASLMonitor
 
                 if (!lastBreathState)
                 {
-                    // The newest sample is at eom_current_index - 1. At index 0 there is no
-                    // earlier slot in this pass, so slot 0 is read.
+                    // The newest sample is at eom_current_index - 1. At index 0 the block ended at
+                    // the ring's end, so the newest sample is in the last slot.
                     if (eom_current_index != 0)
                     {
                         PistonPosition = ContinousEquationValues[eom_current_index - 1].Volume;
@@ -600,10 +610,10 @@ namespace Plugin_ASLMonitor
                     }
                     else
                     {
-                        PistonPosition = ContinousEquationValues[eom_current_index].Volume;
-                        RelFlowArrowPosition = (ContinousEquationValues[eom_current_index].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
-                        AbsFlowArrowPosition = ContinousEquationValues[eom_current_index].Flow;
-                        PressureArrowPosition = ContinousEquationValues[eom_current_index].MusclePressure + ContinousEquationValues[eom_current_index].AirwayPressure - 1;
+                        PistonPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].Volume;
+                        RelFlowArrowPosition = (ContinousEquationValues[ContinousEquationValues.Count - 1].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
+                        AbsFlowArrowPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].Flow;
+                        PressureArrowPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].MusclePressure + ContinousEquationValues[ContinousEquationValues.Count - 1].AirwayPressure - 1;
                     }
                 }
             });
@@ -677,7 +687,7 @@ namespace Plugin_ASLMonitor
                 // breath start.
                 identicalSize = false;
 
-                for (int i = 0; i < LastBreathEquationValues.Count - 1; i++)
+                for (int i = 0; i < LastBreathEquationValues.Count; i++)
                 {
                     LastBreathEquationValues[i].MusclePressure = ContinousEquationValues[i + newBreathID].MusclePressure;
                     LastBreathEquationValues[i].AirwayPressure = ContinousEquationValues[i + newBreathID].AirwayPressure;
@@ -700,7 +710,7 @@ namespace Plugin_ASLMonitor
                 identicalSize = false;
 
                 int i = 0;
-                for (int j = 0; j < LastBreathEquationValues.Count - 1; j++)
+                for (int j = 0; j < LastBreathEquationValues.Count; j++)
                 {
                     if (i == 0 && j + newBreathID < ContinousEquationValues.Count)
                     {
@@ -722,7 +732,7 @@ namespace Plugin_ASLMonitor
                 // With 500 slots, a breath starting at 480 with eom_current_index at 30 is 20 + 30
                 // = 50 samples long.
                 int loopEnd = ContinousEquationValues.Count - newBreathID + eom_current_index;
-                for (int j = newBreathID + LastBreathEquationValues.Count; j < loopEnd; j++)
+                for (int j = newBreathID + LastBreathEquationValues.Count; j < newBreathID + loopEnd; j++)
                 {
                     if (j < ContinousEquationValues.Count)
                         LastBreathEquationValues.Add(new EOMWaveData((double)(j - newBreathID) / Settings.DisplayRate,

@@ -1,0 +1,6 @@
+using System;
+
+namespace Plugin_ASLMonitor
+{
+    public delegate void ValuesUpdatedEventHandler(object sender, EventArgs e);
+}
