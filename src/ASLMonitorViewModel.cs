@@ -535,13 +535,11 @@ namespace Plugin_ASLMonitor
             // With c_left_s0_a1 at 50, compliance is 40, and a volume of 0.5 is stored as 0.0125.
             double compliance = 2000 / Convert.ToDouble(paremeter_handler.Modules["(lung_model)"].Variables["c_left_s0_a1"].Value, CultureInfo.InvariantCulture);
 
-            // Taken and released at once, only to wait for any UpdateLastBreath or MoveLastBreath
-            // in progress before queuing the write.
-            lastBreathMutex.WaitOne();
-            lastBreathMutex.ReleaseMutex();
-
             Application.Current.Dispatcher.BeginInvoke(() =>
             {
+                // Held for the whole write, so UpdateLastBreath never copies the ring buffer or
+                // eom_current_index while they are being written.
+                lastBreathMutex.WaitOne();
 
                 // Same ring-buffer wrap as UpdateVentMonValues, on eom_current_index.
                 if (eom_current_index + e.NewValues >= ContinousEquationValues.Count)   
@@ -603,19 +601,22 @@ namespace Plugin_ASLMonitor
                     {
                         PistonPosition = ContinousEquationValues[eom_current_index - 1].Volume;
                         // Dividing by resistance / 60 undoes the scaling of Flow. The raw flow is
-                        // then taken relative to the larger of PIF and PEF.
-                        RelFlowArrowPosition = (ContinousEquationValues[eom_current_index - 1].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
+                        // then taken relative to the larger of PIF and PEF, once either is known.
+                        if (Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF) != 0)
+                            RelFlowArrowPosition = (ContinousEquationValues[eom_current_index - 1].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
                         AbsFlowArrowPosition = ContinousEquationValues[eom_current_index - 1].Flow;
                         PressureArrowPosition = ContinousEquationValues[eom_current_index - 1].MusclePressure + ContinousEquationValues[eom_current_index - 1].AirwayPressure - 1;
                     }
                     else
                     {
                         PistonPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].Volume;
-                        RelFlowArrowPosition = (ContinousEquationValues[ContinousEquationValues.Count - 1].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
+                        if (Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF) != 0)
+                            RelFlowArrowPosition = (ContinousEquationValues[ContinousEquationValues.Count - 1].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
                         AbsFlowArrowPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].Flow;
                         PressureArrowPosition = ContinousEquationValues[ContinousEquationValues.Count - 1].MusclePressure + ContinousEquationValues[ContinousEquationValues.Count - 1].AirwayPressure - 1;
                     }
                 }
+                lastBreathMutex.ReleaseMutex();
             });
         }
 
@@ -640,6 +641,7 @@ namespace Plugin_ASLMonitor
 
             if (SelectorState)
             {
+                lastBreathMutex.WaitOne();
                 if (!lastBreathState && BreathByBreathValues.BreathNumber > 0)
                 {
                     UpdateLastBreath();
@@ -649,6 +651,7 @@ namespace Plugin_ASLMonitor
                 // start up to eom_current_index. The current write position then becomes the next
                 // breath start.
                 newBreathID = eom_current_index;
+                lastBreathMutex.ReleaseMutex();
             }
 
         }
@@ -796,7 +799,7 @@ namespace Plugin_ASLMonitor
             }
 
             // The slider is reset on the UI thread. Its setter calls MoveLastBreath, which waits
-            // for lastBreathMutex, released just below on this thread.
+            // for lastBreathMutex until this thread has also set the next breath start.
             Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 LastBreathSliderPosition = 0;
@@ -813,6 +816,12 @@ namespace Plugin_ASLMonitor
         private void MoveLastBreath(double position)
         {
             lastBreathMutex.WaitOne();
+            // With no breath stored there is no sample to show.
+            if (LastBreathEquationValues.Count == 0)
+            {
+                lastBreathMutex.ReleaseMutex();
+                return;
+            }
             // A position of 50 on a 120-sample breath selects sample 60. A position of 100 would
             // give 120, which is clamped to 119 below.
             int selectedID = (int)Math.Round((position / 100) * LastBreathEquationValues.Count);
@@ -823,9 +832,8 @@ namespace Plugin_ASLMonitor
             RelFlowArrowPosition = (LastBreathEquationValues[selectedID].Flow / (resistance / 60)) / Math.Max(BreathByBreathValues.PIF, BreathByBreathValues.PEF);
             AbsFlowArrowPosition = LastBreathEquationValues[selectedID].Flow;
             PressureArrowPosition = LastBreathEquationValues[selectedID].MusclePressure + LastBreathEquationValues[selectedID].AirwayPressure - 1;
-            lastBreathMutex.ReleaseMutex();
-            // The cursor is moved after the mutex is released, reading the same selected sample.
             EOMCursor.XValue = LastBreathEquationValues[selectedID].Time;
+            lastBreathMutex.ReleaseMutex();
         }
 
         /// <summary>
