@@ -25,7 +25,7 @@ namespace Plugin_ASLMonitor
         public event PropertyChangedEventHandler PropertyChanged;
         public event PropertyChangedEventHandler ShowAllWaveformsUpdated;
 
-        #region Ligarings
+        #region Events
 
         /// <summary>
         /// The event is raised with a null sender, so handlers must not rely on it to find the view
